@@ -30,7 +30,7 @@ namespace Dapper.Contrib.Extensions
         /// <summary>
         /// Inserts one object and returns the id SQLite gave its row.
         /// </summary>
-        public static long Insert<T>(this IDbConnection connection, T entityToInsert, IDbTransaction transaction = null, int? commandTimeout = null) where T : class
+        public static long Insert<T>(this IDbConnection connection, T entityToInsert, IDbTransaction transaction = null) where T : class
         {
             var type = typeof(T);
             var table = type.GetCustomAttribute<TableAttribute>()?.Name ?? type.Name;
@@ -40,7 +40,7 @@ namespace Dapper.Contrib.Extensions
                 .ToList();
             var sql = "insert into " + table + " (" + string.Join(", ", columns) + ") values (" +
                       string.Join(", ", columns.Select(c => "@" + c)) + "); select last_insert_rowid()";
-            return connection.ExecuteScalar<long>(sql, entityToInsert, transaction, commandTimeout);
+            return connection.ExecuteScalar<long>(sql, entityToInsert, transaction);
         }
     }
 }
