@@ -416,7 +416,7 @@ namespace peldavik.windows.dzfp.DB
                         // Removes every request row for the serial. The transaction is committed
                         // even when nothing matched.
                         var cnt = conn.Execute(DeleteApplyOfLsh, new { lsh = apply.Fpqqlsh }, transaction);
-                        if (cnt > 1)
+                        if (cnt >= 1)
                         {
                             logger.Info("成功删除开票申请：" + apply.Fpqqlsh);
                         }
@@ -572,7 +572,7 @@ namespace peldavik.windows.dzfp.DB
                         // below use his's serial. Callers pass the same serial in both to move one
                         // request.
                         var cnt = conn.Execute(DeleteApplyOfLsh, new { lsh = apply.Fpqqlsh }, transaction);
-                        if (cnt > 1)
+                        if (cnt >= 1)
                         {
                             logger.Info("成功删除开票申请：" + apply.Fpqqlsh);
                         }
@@ -677,7 +677,7 @@ namespace peldavik.windows.dzfp.DB
                                 // stored under the same serial. Every row with that serial is
                                 // removed.
                                 var cnt = conn.Execute(DeleteApplyOfLsh, new { lsh = apply.Fpqqlsh }, transaction);
-                                if (cnt > 1)
+                                if (cnt >= 1)
                                 {
                                     logger.Info("成功删除开票申请：" + fpqqlsh);
                                 }
@@ -996,7 +996,7 @@ namespace peldavik.windows.dzfp.DB
                         // seven days later, but not by one at 07:59.
                         var cnt =
                             conn.Execute("delete from Invoice_WarningItem where julianday(datetime(CURRENT_TIMESTAMP,'localtime'))- julianday(WarningTime) >= 7 ; ", transaction);
-                        if (cnt > 1)
+                        if (cnt >= 1)
                         {
                             logger.Info("成功删除超过七天的预警数据:" + cnt + "条");
                         }
