@@ -1028,6 +1028,7 @@ namespace peldavik.windows.dzfp.DB
         {
             try
             {
+                _rwlock.AcquireWriterLock(iTimeOut);
                 // A null argument returns before any connection is opened.
                 if (his == null)
                 {
@@ -1057,6 +1058,17 @@ namespace peldavik.windows.dzfp.DB
             catch (Exception e)
             {
                 logger.Error("Message: " + e.Message + System.Environment.NewLine + "StackTrace: " + e.StackTrace + System.Environment.NewLine + "InnerException: " + e.InnerException);
+            }
+            finally
+            {
+                if (_rwlock.IsWriterLockHeld)
+                {
+                    _rwlock.ReleaseWriterLock();
+                }
+                else
+                {
+                    logger.Error("获取数据库访问权限超时");
+                }
             }
         }
     }
