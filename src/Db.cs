@@ -127,7 +127,7 @@ namespace peldavik.windows.dzfp.DB
                     // Tables come before indexes in this list because CREATE INDEX needs its table
                     // to exist. IF NOT EXISTS makes a rerun on an existing file harmless, but it
                     // never changes the columns of a table that is already there.
-                    List<string> vs = new List<string>()
+                    List<string> sqls = new List<string>()
                     {
                         sql1,
                         sql2,
@@ -142,7 +142,7 @@ namespace peldavik.windows.dzfp.DB
                     // One command object is reused for every statement. An exception from any
                     // statement ends the loop, so the statements after it are skipped.
                     SQLiteCommand cmd = new SQLiteCommand(conn);
-                    foreach (var sql in vs)
+                    foreach (var sql in sqls)
                     {
                         cmd.CommandText = sql;
                         cmd.ExecuteNonQuery();
@@ -527,10 +527,10 @@ namespace peldavik.windows.dzfp.DB
                 {
                     var query = conn.Query<InvoiceHis>(sql, new { lsh = fpqqlsh });
 
-                    var invoiceVloumeHistories = query as IList<InvoiceHis> ?? query.ToList();
-                    if (invoiceVloumeHistories.Any())
+                    var invoiceHises = query as IList<InvoiceHis> ?? query.ToList();
+                    if (invoiceHises.Any())
                     {
-                        return invoiceVloumeHistories.First();
+                        return invoiceHises.First();
                     }
 
                     return null;
