@@ -641,9 +641,7 @@ namespace peldavik.windows.dzfp.DB
                         var queryHis = conn.Query<InvoiceHis>(sql, new { lsh = fpqqlsh });
 
                         var queryHisList = queryHis as IList<InvoiceHis> ?? queryHis.ToList();
-                        // AsList is Dapper's helper; here it only supplies the count of rows
-                        // found.
-                        if (queryHisList.AsList().Count > 0)
+                        if (queryHisList.Count > 0)
                         {
                             // Returning here disposes the transaction without committing. Nothing
                             // has been written yet, so nothing is lost.
