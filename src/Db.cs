@@ -47,8 +47,8 @@ namespace peldavik.windows.dzfp.DB
         /// Used only by GetFPRemainWarningItem. The list leaves out Id, so warning items read back
         /// through it never have their Id filled.
         /// </summary>
-        private const string InvoiceWarningItem = " Nsrsbh,EquipmentCode,WarningNumber,WaringItem,WarningTime,FPNumber";
-        private const string InvoiceReturnMsg = " Id, Fpqqlsh, MqMessage, Status, ts ";
+        private const string InvoiceWarningItemField = " Nsrsbh,EquipmentCode,WarningNumber,WaringItem,WarningTime,FPNumber";
+        private const string InvoiceReturnMsgField = " Id, Fpqqlsh, MqMessage, Status, ts ";
         /// <summary>
         /// Static and shared by all methods. Any number of readers may hold it at once, but a
         /// writer waits until all readers are gone and then blocks everyone else.
@@ -911,7 +911,7 @@ namespace peldavik.windows.dzfp.DB
                 // Dapper expands the array bound to @equipments into one parameter per element, so
                 // the IN list grows with the number of device codes given.
                 var wherestr = "EquipmentCode in @equipments";
-                var sql = "select " + InvoiceWarningItem + $" from Invoice_WarningItem where  Nsrsbh = @nsrsbh and  {wherestr} order by WarningTime desc Limit 1000";
+                var sql = "select " + InvoiceWarningItemField + $" from Invoice_WarningItem where  Nsrsbh = @nsrsbh and  {wherestr} order by WarningTime desc Limit 1000";
                 using (var conn = GetSqliteConnection(true))
                 {
                     // A null equipments list throws at ToArray inside the try, so it is logged and
