@@ -18,7 +18,7 @@ if (args.Length == 0)
 
 var db = Db.GetInstance();
 NoticeEventClass.DeleteInvoiceApplyEvent += a => Console.WriteLine($"  NoticeEventClass.DeleteInvoiceApply: {a.Fpqqlsh} {a.Status}");
-void Print(string job, object result) => Console.WriteLine($"{job}: {result}");
+void Print(string call, object result) => Console.WriteLine($"{call}: {result}");
 string Serials<T>(IEnumerable<T> rows, Func<T, string> lsh) => rows == null ? "null" : "[" + string.Join(", ", rows.Select(lsh)) + "]";
 
 // Requests stored ten minutes ago and still issuing, so the 300-second queries find them.

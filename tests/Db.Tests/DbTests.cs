@@ -35,7 +35,6 @@ namespace peldavik.windows.dzfp.DB.Tests
             return new InvoiceHis { Fpqqlsh = lsh, Fpjz = "0", Fplx = "1", Status = status, Fpdm = "011001900111", Fphm = "12345678", Kprq = "20261224120000", Data = "{}", Ts = DateTime.Now };
         }
 
-        // Job 1
         [Fact]
         public void GetInstanceCreatesStoreWithTablesAndIndexes()
         {
@@ -54,7 +53,6 @@ namespace peldavik.windows.dzfp.DB.Tests
             }
         }
 
-        // Job 2
         [Fact]
         public void InvoiceApplyInsertQueryUpdateDelete()
         {
@@ -86,7 +84,7 @@ namespace peldavik.windows.dzfp.DB.Tests
             Assert.NotNull(db.GetInvoiceApplyByFpqqlsh(lsh));
         }
 
-        // Job 3: the 300-second rule
+        // The 300-second rule
         [Fact]
         public void StalledQueriesReturnOnlyRequestsOlderThanFiveMinutes()
         {
@@ -108,7 +106,6 @@ namespace peldavik.windows.dzfp.DB.Tests
             Assert.NotNull(db.GetInvoiceApplyByFpqqlshLimitTime(oldDone));
         }
 
-        // Job 4
         [Fact]
         public void ProcessDbBeforeInvoiceAllowsNewAndOtherStatus()
         {
@@ -147,7 +144,6 @@ namespace peldavik.windows.dzfp.DB.Tests
             Assert.Null(db.GetInvoiceApplyByFpqqlsh(failed));
         }
 
-        // Job 5
         [Fact]
         public void MoveApplyToHisAndHistoryQueries()
         {
@@ -186,7 +182,6 @@ namespace peldavik.windows.dzfp.DB.Tests
             Assert.False(db.UpdateInvoiceHisStatus(His(NewSerial(), "已完成")));
         }
 
-        // Job 6
         [Fact]
         public void UpdateRedInfoUploadInsertsThenUpdates()
         {
@@ -203,7 +198,6 @@ namespace peldavik.windows.dzfp.DB.Tests
             Assert.Equal(before, db.GetAllInvoiceHises().Count());
         }
 
-        // Job 7
         [Fact]
         public void ReturnMsgInsertQueryUpdate()
         {
@@ -218,7 +212,6 @@ namespace peldavik.windows.dzfp.DB.Tests
             Assert.Contains(db.GetAllInvoiceReturnMsg("已回传"), r => r.Fpqqlsh == first && r.MqMessage == "1");
         }
 
-        // Job 8
         [Fact]
         public void WarningItemsInsertQueryAndNullList()
         {
